@@ -6,7 +6,7 @@ namespace CAModuleLibrary
     /// <summary>
     /// A wrapper class around a native CA module.
     /// </summary>
-    public class CAModule
+    public partial class CAModule
     {
         // Message buffer, file contents and file name sizes.
         public static uint MaxCertificateSize = 8192;               // Max size of a written certificate.
@@ -971,7 +971,8 @@ namespace CAModuleLibrary
                 int retVal;
                 // The fixed fields before the definition are name 64, signerId 2, rootId 64,
                 // rootSN 9 and caPublicKey 64, ending at 64 + 2 + 64 + 9 + 64 = 203; the two
-                // definitions are 97 bytes apart (203 to 300).
+                // definitions are sizeof(atcacert_def_s) apart, 97 bytes with 4-byte pointers and
+                // 105 with 8-byte pointers, so the fields after them are reached by name.
                 retVal = ManagedCopyAtcaCertDef((atcacert_def_s *)((byte *)caConfig + 203 /* Offset to signerCertDef */), config.signerCertDefinition);
                 if (retVal != 0)
                 {
@@ -979,17 +980,17 @@ namespace CAModuleLibrary
                 }
                 // A failure in the signer definition returns before this copy, so the device
                 // definition and later fields are left as they were.
-                retVal = ManagedCopyAtcaCertDef((atcacert_def_s *)((byte *)caConfig + 300 /* Offset to deviceCertDef */), config.deviceCertDefinition);
+                retVal = ManagedCopyAtcaCertDef(&caConfig->deviceCertDef, config.deviceCertDefinition);
                 if (retVal != 0)
                 {
                     return retVal;
                 }
-                // The password follows the device definition at 300 + 97 = 397 and spans 32 bytes,
-                // so the access key is at 429 and the MAC secret at 429 + 32 = 461.
-                config.signingPassword = Marshal.PtrToStringAnsi((IntPtr)((byte *)caConfig + 397 /* Offset to signingPassword */));
+                // The password follows the device definition and spans 32 bytes, followed by the
+                // 32-byte access key and the MAC secret.
+                config.signingPassword = Marshal.PtrToStringAnsi((IntPtr)caConfig->signingPassword);
                 config.name.TrimEnd(trimChars);
-                Marshal.Copy(new IntPtr((byte *)caConfig + 429 /* Offset to accessKey */), config.accessKey, 0, config.accessKey.Length);
-                Marshal.Copy(new IntPtr((byte *)caConfig + 461 /* Offset to macSecret */), config.macSecret, 0, config.macSecret.Length);
+                Marshal.Copy(new IntPtr(caConfig->accessKey), config.accessKey, 0, config.accessKey.Length);
+                Marshal.Copy(new IntPtr(caConfig->macSecret), config.macSecret, 0, config.macSecret.Length);
                 return 0;
             }
             return 0x103;
@@ -1073,12 +1074,13 @@ namespace CAModuleLibrary
                 // definition starts at 133.
                 Marshal.Copy(new IntPtr((byte *)caBackup + 68 /* Offset to signerPublicKey */), backup.signerPublicKey, 0, backup.signerPublicKey.Length);
                 backup.isFixed = caBackup->isFixed;
-                // The signer common name starts where the 97-byte signer definition ends (133 + 97
-                // = 230); the device definition starts at 295 and ends at 295 + 97 = 392, where
-                // the device common name begins.
-                backup.signerCommonName = Marshal.PtrToStringAnsi((IntPtr)((byte *)caBackup + 230 /* offset to signerCommonName */));
+                // The signer common name starts where the signer definition ends and spans 65
+                // bytes; the device definition follows it, and the device common name follows
+                // that. The definitions' size depends on the pointer size, so these are reached by
+                // name.
+                backup.signerCommonName = Marshal.PtrToStringAnsi((IntPtr)caBackup->signerCommonName);
                 backup.signerCommonName.Trim(trimChars);
-                backup.deviceCommonName = Marshal.PtrToStringAnsi((IntPtr)((byte *)caBackup + 392 /* offset to deviceCommonName */));
+                backup.deviceCommonName = Marshal.PtrToStringAnsi((IntPtr)caBackup->deviceCommonName);
                 backup.deviceCommonName.Trim(trimChars);
                 int retVal;
                 retVal = ManagedCopyAtcaCertDef((atcacert_def_s *)((byte *)caBackup + 133 /* Offset to signerCertDef */), backup.signerCertDefinition);
@@ -1086,7 +1088,7 @@ namespace CAModuleLibrary
                 {
                     return retVal;
                 }
-                retVal = ManagedCopyAtcaCertDef((atcacert_def_s *)((byte *)caBackup + 295 /* Offset to deviceCertDef */), backup.deviceCertDefinition);
+                retVal = ManagedCopyAtcaCertDef(&caBackup->deviceCertDef, backup.deviceCertDefinition);
                 // The result of the device definition copy is returned directly, so 0 means both
                 // definitions were copied.
                 return retVal;
