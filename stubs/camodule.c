@@ -7,6 +7,7 @@
  * It exports the functions that CAModuleLibrary imports, with the same struct layouts.
  */
 #define _GNU_SOURCE
+#include <ctype.h>
 #include <dirent.h>
 #include <stdarg.h>
 #include <stddef.h>
@@ -603,10 +604,14 @@ static void emit_array(source_t *h, source_t *c, const char *name, const uint8_t
 static int start_files(camod_HCFileBuffers *buffers, const char *name, source_t *h, source_t *c)
 {
     if (!buffers || !buffers->fileName || !buffers->hFileContents || !buffers->cFileContents) return E_BAD_PARAM;
+    char guard[64];
+    size_t i;
+    for (i = 0; name[i] && i < sizeof guard - 1; i++) guard[i] = (char)toupper((unsigned char)name[i]);
+    guard[i] = '\0';
     strcpy(buffers->fileName, name);
     *h = (source_t){ buffers->hFileContents, 0, 0 };
     *c = (source_t){ buffers->cFileContents, 0, 0 };
-    emit(h, "#ifndef %s_H\n#define %s_H\n\n#include <stdint.h>\n", name, name);
+    emit(h, "#ifndef %s_H\n#define %s_H\n\n#include <stdint.h>\n", guard, guard);
     emit(c, "#include \"%s.h\"\n\n", name);
     return E_SUCCESS;
 }

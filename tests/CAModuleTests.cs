@@ -168,5 +168,113 @@ namespace Tests
             Assert.Equal(CAModuleError.CAMod_E_Signer_Module_Validation, InitSignerModule(Find(true)[0], 100));
             Assert.Equal(CAModuleError.CAMod_E_Root_Module_Validation, ChangeSignerPassword(Find(false)[0], stranger, "x"));
         }
+        private static sbyte[] Backup(Module signer)
+        {
+            uint size = 0;
+            Assert.Equal(CAModuleError.CAMod_E_Success, GetSignerBackupSize(signer, ref size));
+            byte[] buffer = new byte[size];
+            uint small = size - 1;
+            Assert.Equal(CAModuleError.CAMod_E_Buffer_Too_Small, GenerateSignerBackup(signer, buffer, ref small));
+            Assert.Equal(CAModuleError.CAMod_E_Success, GenerateSignerBackup(signer, buffer, ref size));
+            Assert.Equal((uint)buffer.Length, size);
+            return Array.ConvertAll(buffer, b => (sbyte)b);
+        }
+
+        [Fact]
+        public void ABackupConfiguresASecondSigner()
+        {
+            (Module first, Module root) = Configure("Signer CN");
+            SignerBackup backup = new SignerBackup();
+            Messages messages = new Messages();
+            Assert.Equal(CAModuleError.CAMod_E_Success, SignerParseBackup(Backup(first), backup, messages));
+            Assert.Equal(0u, messages.errorsCount);
+            Assert.Equal("Signer A", backup.name);
+            Assert.Equal(100u, backup.signingLimit);
+            Assert.Equal(("Signer CN", "Device"), (backup.signerCommonName, backup.deviceCommonName));
+            Assert.Equal(Convert.FromHexString(Hex(0x50, 64)), backup.signerPublicKey);
+            Assert.Equal((byte)5, backup.signerCertDefinition.expireYears);
+
+            File.Delete(Path.Combine(folder, "signer.module"));
+            WriteModule("second", "type=signer", "sn=AABBCCDDEEFF001122", "status=0");
+            Module second = Find(false)[0];
+            Assert.Equal(CAModuleError.CAMod_E_Success, InitSignerModule(second, backup.signingLimit));
+            SignerModuleConfig config = new SignerModuleConfig();
+            Assert.Equal(CAModuleError.CAMod_E_Success, GetCustomSignerConfig(second, root, backup, "password", config));
+            Assert.Equal("password", config.signingPassword);
+            Assert.Equal(CAModuleError.CAMod_E_Success, ConfigSignerModule(second, config, null));
+            Assert.Equal("Signer A", Find(false)[0].name);
+            Assert.Equal(ModuleStatus.MODSTAT_CONFIGURED, second.status);
+
+            SignerBackup again = new SignerBackup();
+            Assert.Equal(CAModuleError.CAMod_E_Success, SignerParseBackup(Backup(second), again, new Messages()));
+            Assert.Equal(("Signer CN", "Device"), (again.signerCommonName, again.deviceCommonName));
+        }
+
+        [Fact]
+        public void RefusesEmptyAndGarbledBackups()
+        {
+            SignerBackup backup = new SignerBackup();
+            Messages messages = new Messages();
+            Assert.NotEqual(CAModuleError.CAMod_E_Success, SignerParseBackup(new sbyte[0], backup, messages));
+            Assert.Equal(1u, messages.errorsCount);
+            Assert.Contains("empty", messages.errors[0]);
+
+            messages = new Messages();
+            sbyte[] garbled = Array.ConvertAll(Encoding.ASCII.GetBytes("name=x\ncolour=blue\n%%garbage%%\n"), b => (sbyte)b);
+            Assert.NotEqual(CAModuleError.CAMod_E_Success, SignerParseBackup(garbled, backup, messages));
+            Assert.Equal(1u, messages.warningsCount);
+            Assert.Contains("colour", messages.warnings[0]);
+            Assert.Equal(3u, messages.errorsCount);
+            Assert.Contains("Line 3", messages.errors[0]);
+            Assert.Contains("signer", messages.errors[1]);
+            Assert.Equal(String.Empty, backup.name);
+        }
+
+        [Fact]
+        public void TheCertificateHoldsTheTemplateAndThePublicKey()
+        {
+            (Module signer, _) = Configure("Signer CN");
+            byte[] cert = new byte[MaxCertificateSize];
+            uint size = 10;
+            Assert.Equal(CAModuleError.CAMod_E_Buffer_Too_Small, GetSignerCert(signer, cert, ref size));
+            size = (uint)cert.Length;
+            Assert.Equal(CAModuleError.CAMod_E_Success, GetSignerCert(signer, cert, ref size));
+            Assert.Equal(0x30, cert[0]);
+            Assert.Equal(size - 2, cert[1]);
+            Assert.Contains("Signer CN", Encoding.ASCII.GetString(cert, 0, (int)size));
+            Assert.Equal(Hex(0x50, 64), Convert.ToHexString(cert, (int)size - 64, 64));
+        }
+
+        [Fact]
+        public void SourceFilesHoldTheProvisioningDataAndDefinitions()
+        {
+            (Module signer, Module root) = Configure("Signer CN");
+            HCFileBuffers provisioning = new HCFileBuffers(), certDef = new HCFileBuffers(), appPublicKey = new HCFileBuffers();
+            Assert.Equal(CAModuleError.CAMod_E_Success, GetProvisionDataFromRoot(signer, root, provisioning));
+            Assert.Equal(CAModuleError.CAMod_E_Success, GetCertDefData(signer, certDef, appPublicKey));
+
+            Assert.Equal("provisioning_data", provisioning.fileName);
+            Assert.Contains("extern const uint8_t g_access_key[32];", provisioning.hFileContents);
+            Assert.Contains("0xC0, 0xC1, 0xC2", provisioning.cFileContents);
+            Assert.Contains("0x12, 0x34", provisioning.cFileContents);
+            Assert.Contains("g_signing_limit = 100;", provisioning.cFileContents);
+            Assert.Equal("cert_def_data", certDef.fileName);
+            Assert.Contains("extern const atcacert_def_t g_cert_def_signer;", certDef.hFileContents);
+            Assert.Contains(".expire_years = 5,", certDef.cFileContents);
+            Assert.Contains("g_cert_def_device = {", certDef.cFileContents);
+            Assert.Equal("app_public_key", appPublicKey.fileName);
+            Assert.Contains("g_app_public_key[64]", appPublicKey.hFileContents);
+            Assert.Contains("0xA0, 0xA1", appPublicKey.cFileContents);
+        }
+
+        [Fact]
+        public void AnUnconfiguredSignerHasNoBackupCertificateOrSources()
+        {
+            Module signer = Find(false)[0], root = Find(true)[0];
+            uint size = 0;
+            Assert.NotEqual(CAModuleError.CAMod_E_Success, GetSignerBackupSize(signer, ref size));
+            Assert.NotEqual(CAModuleError.CAMod_E_Success, GetSignerCert(signer, new byte[MaxCertificateSize], ref size));
+            Assert.NotEqual(CAModuleError.CAMod_E_Success, GetProvisionDataFromRoot(signer, root, new HCFileBuffers()));
+        }
     }
 }
