@@ -671,7 +671,7 @@ namespace SignerModule.ViewModels
         
         void MoveToNextPage()
         {
-            int status = CAModuleLibrary.CAModule.Errors.ErrorInternal;
+            int status = CAModuleLibrary.CAModuleError.CAMod_E_Error;
             MessageBoxResult ret = MessageBoxResult.None;
             UInt32 signerSigningLimit = 0;
             BackgroundWorker backgroundWorker = null;
@@ -686,7 +686,7 @@ namespace SignerModule.ViewModels
                         // one, goes to the information page. A Configured one first reads its
                         // remaining signing count. If that read fails, the wizard stays on Welcome
                         // and shows an error.
-                        if (SignerModules[0].status != CAModuleLibrary.CAModule.ModuleStatus.Configured)
+                        if (SignerModules[0].status != CAModuleLibrary.CAModule.ModuleStatus.MODSTAT_CONFIGURED)
                         {
                             CurrentPage = Pages[InformationPage];
                         }
@@ -694,7 +694,7 @@ namespace SignerModule.ViewModels
                         {
                             status = CAModuleLibrary.CAModule.GetRemainingSigningCount(SignerModules[0], ref signerSigningLimit);
 
-                            if (status == CAModuleLibrary.CAModule.Errors.Ok)
+                            if (status == CAModuleLibrary.CAModuleError.CAMod_E_Success)
                             {
                                 SignerSigningLimit = signerSigningLimit;
                                 CurrentPage = Pages[ConfiguredPage];
@@ -708,7 +708,7 @@ namespace SignerModule.ViewModels
                         break;
                     case InformationPage:
 
-                        if (SignerModules[0].status != CAModuleLibrary.CAModule.ModuleStatus.Configured)
+                        if (SignerModules[0].status != CAModuleLibrary.CAModule.ModuleStatus.MODSTAT_CONFIGURED)
                         {
                             try
                             {
@@ -745,7 +745,7 @@ namespace SignerModule.ViewModels
                                     // on. On any other outcome the error has already been shown by
                                     // ConfigureSignerCompleted, and the wizard stays on the
                                     // information page.
-                                    if (signerModules[0].status == CAModuleLibrary.CAModule.ModuleStatus.Configured)
+                                    if (signerModules[0].status == CAModuleLibrary.CAModule.ModuleStatus.MODSTAT_CONFIGURED)
                                     {
                                         App.MainApp.ShowMessageBox(Strings.SignerModule_Configure_Save_Source_Code_Text);
 
@@ -869,6 +869,7 @@ namespace SignerModule.ViewModels
         void OpenWebsite()
         {
             ProcessStartInfo sInfo = new ProcessStartInfo(Strings.SignerModule_Navigate_Website);
+            sInfo.UseShellExecute = true;
             Process.Start(sInfo);
         }
 
@@ -1051,7 +1052,7 @@ namespace SignerModule.ViewModels
         /// </summary>
         public void UsbDeviceChanged(Object sender, UsbDeviceEventArgs e)
         {
-            int status = CAModuleLibrary.CAModule.Errors.ErrorInternal;
+            int status = CAModuleLibrary.CAModuleError.CAMod_E_Error;
             UInt32 numRootModules = 0;
             UInt32 numSignerModules = 0;
             UInt32 signerSigningLimit = 0;
@@ -1062,7 +1063,7 @@ namespace SignerModule.ViewModels
 	        {
 		        status = CheckNumberModules(ref numRootModules, ref numSignerModules);
 
-                if (status == CAModuleLibrary.CAModule.Errors.Ok)
+                if (status == CAModuleLibrary.CAModuleError.CAMod_E_Success)
 		        {
                     /*
                         * Signer module
@@ -1078,7 +1079,7 @@ namespace SignerModule.ViewModels
                         numSignerModules = (UInt32)SignerModules.Length;
                         status = CAModuleLibrary.CAModule.GetSignerModules(SignerModules, ref numSignerModules);
 
-                        if (status == CAModuleLibrary.CAModule.Errors.Ok)
+                        if (status == CAModuleLibrary.CAModuleError.CAMod_E_Success)
 				        {
                             Hexstrings.Hexstring moduleSN = new Hexstrings.Hexstring(SignerModules[0].moduleSN);
                             String signerModuleStatus = String.Empty;
@@ -1086,7 +1087,7 @@ namespace SignerModule.ViewModels
 
                             switch (SignerModules[0].status)
                             {
-                                case CAModuleLibrary.CAModule.ModuleStatus.NotConfigured:
+                                case CAModuleLibrary.CAModule.ModuleStatus.MODSTAT_UNINITIALIZED:
 
                                     // An unconfigured device has no usable name, so the
                                     // placeholder text is written into the module record and shown
@@ -1097,7 +1098,7 @@ namespace SignerModule.ViewModels
                                     IsSignerSigningLimitEnabled = true;
 
                                     break;
-                                case CAModuleLibrary.CAModule.ModuleStatus.PartiallyConfigured:
+                                case CAModuleLibrary.CAModule.ModuleStatus.MODSTAT_INITIALIZED:
 
                                     SignerModules[0].name = Strings.SignerModule_Unknown_Name_Text;
 
@@ -1107,7 +1108,7 @@ namespace SignerModule.ViewModels
                                     // If the read fails, the previous value stays.
                                     status = CAModuleLibrary.CAModule.GetRemainingSigningCount(SignerModules[0], ref signerSigningLimit);
 
-                                    if (status == CAModuleLibrary.CAModule.Errors.Ok)
+                                    if (status == CAModuleLibrary.CAModuleError.CAMod_E_Success)
                                     {
                                         SignerSigningLimit = signerSigningLimit;
                                     }
@@ -1161,7 +1162,7 @@ namespace SignerModule.ViewModels
                         numRootModules = (UInt32)RootModules.Length;
                         status = CAModuleLibrary.CAModule.GetRootModules(RootModules, ref numRootModules);
 
-                        if (status == CAModuleLibrary.CAModule.Errors.Ok)
+                        if (status == CAModuleLibrary.CAModuleError.CAMod_E_Success)
                         {
                             Hexstrings.Hexstring moduleSN = new Hexstrings.Hexstring(RootModules[0].moduleSN);
                                 
@@ -1170,7 +1171,7 @@ namespace SignerModule.ViewModels
                             // The root must be Configured to be usable. An unconfigured root
                             // leaves rootModuleFound false, so Next stays disabled, and the error
                             // is shown again on each device change while it stays attached.
-                            if (RootModules[0].status == CAModuleLibrary.CAModule.ModuleStatus.Configured)
+                            if (RootModules[0].status == CAModuleLibrary.CAModule.ModuleStatus.MODSTAT_CONFIGURED)
                             {
                                 rootModuleFound = true;
                                 RootModuleInformation = Strings.SignerModule_Description_Small_Text + NewLine + Tab + 
@@ -1220,7 +1221,7 @@ namespace SignerModule.ViewModels
         /// </summary>
         private void ConfigureSignerDoWork(Object sender, DoWorkEventArgs e)
         {
-            int status = CAModuleLibrary.CAModule.Errors.ErrorInternal;
+            int status = CAModuleLibrary.CAModuleError.CAMod_E_Error;
             CAModuleLibrary.CAModule.SignerBackup signerBackup = null;
             CAModuleLibrary.CAModule.BasicSignerConfig basicSignerConfig = null;
             byte[] signerCert = null;
@@ -1231,16 +1232,16 @@ namespace SignerModule.ViewModels
 
                 switch (status)
                 {
-                    case CAModuleLibrary.CAModule.Errors.Ok:
+                    case CAModuleLibrary.CAModuleError.CAMod_E_Success:
 
                         // Only a fresh module is initialised with the signing limit. A
                         // PartiallyConfigured module skips this step and keeps the count already
                         // stored on it, which UsbDeviceChanged read back and locked in the UI.
-                        if (SignerModules[0].status == CAModuleLibrary.CAModule.ModuleStatus.NotConfigured)
+                        if (SignerModules[0].status == CAModuleLibrary.CAModule.ModuleStatus.MODSTAT_UNINITIALIZED)
                         {
                             status = CAModuleLibrary.CAModule.InitSignerModule(SignerModules[0], SignerSigningLimit);
 
-                            if (status != CAModuleLibrary.CAModule.Errors.Ok)
+                            if (status != CAModuleLibrary.CAModuleError.CAMod_E_Success)
                             {
                                 e.Result = Strings.SignerModule_Error_Init_Signer_Module;
                                 break;
@@ -1249,7 +1250,7 @@ namespace SignerModule.ViewModels
 
                         // A module already reported as Configured is not configured again; that
                         // case ends with the configure error.
-                        if (SignerModules[0].status != CAModuleLibrary.CAModule.ModuleStatus.Configured)
+                        if (SignerModules[0].status != CAModuleLibrary.CAModule.ModuleStatus.MODSTAT_CONFIGURED)
                         {
                             if (IsBackupFileLoaded)
                             {
@@ -1288,11 +1289,11 @@ namespace SignerModule.ViewModels
                                             SignerFullConfig);
                             }
 
-                            if (status == CAModuleLibrary.CAModule.Errors.Ok)
+                            if (status == CAModuleLibrary.CAModuleError.CAMod_E_Success)
                             {
                                 status = CAModuleLibrary.CAModule.ConfigSignerModule(SignerModules[0], SignerFullConfig, signerCert);
 
-                                if (status == CAModuleLibrary.CAModule.Errors.Ok)
+                                if (status == CAModuleLibrary.CAModuleError.CAMod_E_Success)
                                 {
                                     e.Result = Strings.SignerModule_Successful_Configure_Signer_Module;
                                 }
@@ -1312,10 +1313,10 @@ namespace SignerModule.ViewModels
                         }
 
                         break;
-                    case CAModuleLibrary.CAModule.Errors.ErrorRootModule:
+                    case CAModuleLibrary.CAModuleError.CAMod_E_Root_Module_Validation:
                         e.Result = Strings.SignerModule_Error_Root_Module_Validation;
                         break;
-                    case CAModuleLibrary.CAModule.Errors.ErrorSignerModule:
+                    case CAModuleLibrary.CAModuleError.CAMod_E_Signer_Module_Validation:
                         e.Result = Strings.SignerModule_Error_Signer_Module_Validation;
                         break;
                     default:
@@ -1350,7 +1351,7 @@ namespace SignerModule.ViewModels
         
         private void LoadBackupFileDoWork(Object sender, DoWorkEventArgs e)
         {
-            int status = CAModuleLibrary.CAModule.Errors.ErrorInternal;
+            int status = CAModuleLibrary.CAModuleError.CAMod_E_Error;
             byte[] signerBackupBytes = null;
             sbyte[] signerBackupData = null;
             CAModuleLibrary.CAModule.Messages signerBackupParsed = null;
@@ -1364,7 +1365,7 @@ namespace SignerModule.ViewModels
 
                 switch (status)
                 {
-                    case CAModuleLibrary.CAModule.Errors.Ok:
+                    case CAModuleLibrary.CAModuleError.CAMod_E_Success:
 
                         fileStream = new FileStream((String)e.Argument, FileMode.Open, FileAccess.Read);
                         binaryReader = new BinaryReader(fileStream);
@@ -1381,7 +1382,7 @@ namespace SignerModule.ViewModels
 
                             status = CAModuleLibrary.CAModule.SignerParseBackup(signerBackupData, SignerBackup, signerBackupParsed);
 
-                            if (status == CAModuleLibrary.CAModule.Errors.Ok)
+                            if (status == CAModuleLibrary.CAModuleError.CAMod_E_Success)
                             {
                                 // Set on the worker thread. LoadBackupFile reads it after the
                                 // worker has finished.
@@ -1402,10 +1403,10 @@ namespace SignerModule.ViewModels
                         binaryReader.Close();
 
                         break;
-                    case CAModuleLibrary.CAModule.Errors.ErrorRootModule:
+                    case CAModuleLibrary.CAModuleError.CAMod_E_Root_Module_Validation:
                         e.Result = Strings.SignerModule_Error_Root_Module_Validation;
                         break;
-                    case CAModuleLibrary.CAModule.Errors.ErrorSignerModule:
+                    case CAModuleLibrary.CAModuleError.CAMod_E_Signer_Module_Validation:
                         e.Result = Strings.SignerModule_Error_Signer_Module_Validation;
                         break;
                     default:
@@ -1437,7 +1438,7 @@ namespace SignerModule.ViewModels
 
         private void SaveBackupFileDoWork(Object sender, DoWorkEventArgs e)
         {
-            int status = CAModuleLibrary.CAModule.Errors.ErrorInternal;
+            int status = CAModuleLibrary.CAModuleError.CAMod_E_Error;
             UInt32 signerBackupLength = 0;
             byte[] signerBackup = null;
             FileStream fileStream = null;
@@ -1449,18 +1450,18 @@ namespace SignerModule.ViewModels
 
                 switch (status)
                 {
-                    case CAModuleLibrary.CAModule.Errors.Ok:
+                    case CAModuleLibrary.CAModuleError.CAMod_E_Success:
 
                         // The backup is read in two steps. The size is queried first so the buffer
                         // can be allocated to fit, and then the backup is generated into it.
                         status = CAModuleLibrary.CAModule.GetSignerBackupSize(SignerModules[0], ref signerBackupLength);
 
-                        if (status == CAModuleLibrary.CAModule.Errors.Ok)
+                        if (status == CAModuleLibrary.CAModuleError.CAMod_E_Success)
                         {
                             signerBackup = new byte[signerBackupLength];
                             status = CAModuleLibrary.CAModule.GenerateSignerBackup(SignerModules[0], signerBackup, ref signerBackupLength);
 
-                            if (status == CAModuleLibrary.CAModule.Errors.Ok)
+                            if (status == CAModuleLibrary.CAModuleError.CAMod_E_Success)
                             {
                                 fileStream = new FileStream((String)e.Argument, FileMode.Create, FileAccess.Write);
                                 binaryWriter = new BinaryWriter(fileStream);
@@ -1480,10 +1481,10 @@ namespace SignerModule.ViewModels
                         }
 
                         break;
-                    case CAModuleLibrary.CAModule.Errors.ErrorRootModule:
+                    case CAModuleLibrary.CAModuleError.CAMod_E_Root_Module_Validation:
                         e.Result = Strings.SignerModule_Error_Root_Module_Validation;
                         break;
-                    case CAModuleLibrary.CAModule.Errors.ErrorSignerModule:
+                    case CAModuleLibrary.CAModuleError.CAMod_E_Signer_Module_Validation:
                         e.Result = Strings.SignerModule_Error_Signer_Module_Validation;
                         break;
                     default:
@@ -1515,7 +1516,7 @@ namespace SignerModule.ViewModels
 
         private void SaveSourceCodeFilesDoWork(Object sender, DoWorkEventArgs e)
         {
-            int status = CAModuleLibrary.CAModule.Errors.ErrorInternal;
+            int status = CAModuleLibrary.CAModuleError.CAMod_E_Error;
             CAModuleLibrary.CAModule.HCFileBuffers signerFilebuffer = null;
             CAModuleLibrary.CAModule.HCFileBuffers certdefdataFilebuffer = null;
             CAModuleLibrary.CAModule.HCFileBuffers appPublickeyFilebuffer = null;
@@ -1526,7 +1527,7 @@ namespace SignerModule.ViewModels
 
                 switch (status)
                 {
-                    case CAModuleLibrary.CAModule.Errors.Ok:
+                    case CAModuleLibrary.CAModuleError.CAMod_E_Success:
 
                         signerFilebuffer = new CAModuleLibrary.CAModule.HCFileBuffers();
                         certdefdataFilebuffer = new CAModuleLibrary.CAModule.HCFileBuffers();
@@ -1536,12 +1537,12 @@ namespace SignerModule.ViewModels
                         // data was read. Either failure reports the save error and writes nothing.
                         status = CAModuleLibrary.CAModule.GetProvisionDataFromRoot(SignerModules[0], RootModules[0], signerFilebuffer);
 
-                        if (status == CAModuleLibrary.CAModule.Errors.Ok)
+                        if (status == CAModuleLibrary.CAModuleError.CAMod_E_Success)
                         {
                             status = CAModuleLibrary.CAModule.GetCertDefData(SignerModules[0], certdefdataFilebuffer, appPublickeyFilebuffer);
                         }
 
-                        if (status == CAModuleLibrary.CAModule.Errors.Ok)
+                        if (status == CAModuleLibrary.CAModuleError.CAMod_E_Success)
                         {
                             // Six files are written into the chosen folder, a .c and an .h per
                             // buffer, each named by the library. Existing files of those names are
@@ -1564,10 +1565,10 @@ namespace SignerModule.ViewModels
                         }
 
                         break;
-                    case CAModuleLibrary.CAModule.Errors.ErrorRootModule:
+                    case CAModuleLibrary.CAModuleError.CAMod_E_Root_Module_Validation:
                         e.Result = Strings.SignerModule_Error_Root_Module_Validation;
                         break;
-                    case CAModuleLibrary.CAModule.Errors.ErrorSignerModule:
+                    case CAModuleLibrary.CAModuleError.CAMod_E_Signer_Module_Validation:
                         e.Result = Strings.SignerModule_Error_Signer_Module_Validation;
                         break;
                     default:
@@ -1599,7 +1600,7 @@ namespace SignerModule.ViewModels
 
         private void SaveCertificateFileDoWork(Object sender, DoWorkEventArgs e)
         {
-            int status = CAModuleLibrary.CAModule.Errors.ErrorInternal;
+            int status = CAModuleLibrary.CAModuleError.CAMod_E_Error;
             byte[] signerCert = null;
             UInt32 signerCertSize = 0;
             FileStream fileStream = null;
@@ -1611,7 +1612,7 @@ namespace SignerModule.ViewModels
 
                 switch (status)
                 {
-                    case CAModuleLibrary.CAModule.Errors.Ok:
+                    case CAModuleLibrary.CAModuleError.CAMod_E_Success:
 
                         // The buffer is sized to the largest certificate the library allows.
                         // signerCertSize is passed by reference and starts at the buffer length.
@@ -1638,10 +1639,10 @@ namespace SignerModule.ViewModels
                         }
 
                         break;
-                    case CAModuleLibrary.CAModule.Errors.ErrorRootModule:
+                    case CAModuleLibrary.CAModuleError.CAMod_E_Root_Module_Validation:
                         e.Result = Strings.SignerModule_Error_Root_Module_Validation;
                         break;
-                    case CAModuleLibrary.CAModule.Errors.ErrorSignerModule:
+                    case CAModuleLibrary.CAModuleError.CAMod_E_Signer_Module_Validation:
                         e.Result = Strings.SignerModule_Error_Signer_Module_Validation;
                         break;
                     default:
@@ -1673,7 +1674,7 @@ namespace SignerModule.ViewModels
 
         private void UpdatePasswordDoWork(Object sender, DoWorkEventArgs e)
         {
-            int status = CAModuleLibrary.CAModule.Errors.ErrorInternal;
+            int status = CAModuleLibrary.CAModuleError.CAMod_E_Error;
             
             try
             {
@@ -1681,13 +1682,13 @@ namespace SignerModule.ViewModels
 
                 switch (status)                {
 
-                    case CAModuleLibrary.CAModule.Errors.Ok:
+                    case CAModuleLibrary.CAModuleError.CAMod_E_Success:
 
                         // Sends the newly entered password. An empty pair passes validation and is
                         // sent as an empty string.
                         status = CAModuleLibrary.CAModule.ChangeSignerPassword(SignerModules[0], RootModules[0], GetPassword(SignerPassword));
 
-                        if (status == CAModuleLibrary.CAModule.Errors.Ok)
+                        if (status == CAModuleLibrary.CAModuleError.CAMod_E_Success)
                         {
                             e.Result = Strings.SignerModule_Successful_Update_Password;
                         }
@@ -1697,10 +1698,10 @@ namespace SignerModule.ViewModels
                         }
 
                         break;
-                    case CAModuleLibrary.CAModule.Errors.ErrorRootModule:
+                    case CAModuleLibrary.CAModuleError.CAMod_E_Root_Module_Validation:
                         e.Result = Strings.SignerModule_Error_Root_Module_Validation;
                         break;
-                    case CAModuleLibrary.CAModule.Errors.ErrorSignerModule:
+                    case CAModuleLibrary.CAModuleError.CAMod_E_Signer_Module_Validation:
                         e.Result = Strings.SignerModule_Error_Signer_Module_Validation;
                         break;
                     default:
@@ -1809,11 +1810,11 @@ namespace SignerModule.ViewModels
         {
             uint numRootModules = 0;
             uint numSignerModules = 0;
-            int status = CAModuleLibrary.CAModule.Errors.ErrorInternal;
+            int status = CAModuleLibrary.CAModuleError.CAMod_E_Error;
 
             status = CAModuleLibrary.CAModule.GetNumModules(ref numRootModules, ref numSignerModules);
 
-            if (status == CAModuleLibrary.CAModule.Errors.Ok)
+            if (status == CAModuleLibrary.CAModuleError.CAMod_E_Success)
             {
                 rootModules = numRootModules;
                 signerModules = numSignerModules;
@@ -1832,7 +1833,7 @@ namespace SignerModule.ViewModels
         /// </summary>
         int CheckValidModules()
         {
-            int status = CAModuleLibrary.CAModule.Errors.ErrorInternal;
+            int status = CAModuleLibrary.CAModuleError.CAMod_E_Error;
             uint numRootModules = 0;
             uint numSignerModules = 0;
             CAModuleLibrary.CAModule.Module[] rootModules = new CAModuleLibrary.CAModule.Module[SupportedNumberRootModules];
@@ -1852,14 +1853,14 @@ namespace SignerModule.ViewModels
 
             status = CheckNumberModules(ref numRootModules, ref numSignerModules);
 
-            if (status == CAModuleLibrary.CAModule.Errors.Ok)
+            if (status == CAModuleLibrary.CAModuleError.CAMod_E_Success)
             {
                 if (signerModuleFound && numSignerModules == 1)
                 {
                     numSignerModules = (uint)signerModules.Length;
                     status = CAModuleLibrary.CAModule.GetSignerModules(signerModules, ref numSignerModules);
 
-                    if (status == CAModuleLibrary.CAModule.Errors.Ok)
+                    if (status == CAModuleLibrary.CAModuleError.CAMod_E_Success)
                     {
                         isRightSignerModule = CompareModules(SignerModules[0], signerModules[0]);
                     }
@@ -1869,7 +1870,7 @@ namespace SignerModule.ViewModels
                         numRootModules = (uint)rootModules.Length;
                         status = CAModuleLibrary.CAModule.GetRootModules(rootModules, ref numRootModules);
 
-                        if (status == CAModuleLibrary.CAModule.Errors.Ok)
+                        if (status == CAModuleLibrary.CAModuleError.CAMod_E_Success)
                         {
                             isRightRootModule = CompareModules(RootModules[0], rootModules[0]);
                         }
@@ -1879,12 +1880,12 @@ namespace SignerModule.ViewModels
 
             if (!isRightSignerModule)
             {
-                return CAModuleLibrary.CAModule.Errors.ErrorSignerModule;
+                return CAModuleLibrary.CAModuleError.CAMod_E_Signer_Module_Validation;
             }
             
             if (!isRightRootModule)
             {
-                return CAModuleLibrary.CAModule.Errors.ErrorRootModule;
+                return CAModuleLibrary.CAModuleError.CAMod_E_Root_Module_Validation;
             }
 
             return status;

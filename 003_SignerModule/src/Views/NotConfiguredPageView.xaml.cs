@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace SignerModule.Views
+{
+    public partial class NotConfiguredPageView : UserControl
+    {
+        public NotConfiguredPageView()
+        {
+            InitializeComponent();
+        }
+    }
+}
