@@ -638,6 +638,10 @@ namespace CAModuleLibrary
             }
             caCert->cert_elements_count = (byte)count;
             caCert->cert_template_size = cert.certTemplateSize;
+            if (cert.certTemplateSize > MaxCertificateSize)
+            {
+                caCert->cert_template = native.Alloc(cert.certTemplateSize);
+            }
             Marshal.Copy(cert.certTemplate, 0, (IntPtr)caCert->cert_template, cert.certTemplateSize);
             return retVal == 0 ? 0 : 0x103;
         }
