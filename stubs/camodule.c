@@ -266,13 +266,21 @@ static int save_module(const module_t *m)
     return fclose(f) ? E_ERROR : E_SUCCESS;
 }
 
-static module_t *find_module(const camod_Module *module, uint32_t type)
+/* Finds a module among those already read. */
+static module_t *find_loaded(const camod_Module *module, uint32_t type)
 {
-    load_modules();
     for (int i = 0; module && i < module_count; i++) {
         if (modules[i].type == type && !memcmp(modules[i].sn, module->moduleSN, sizeof modules[i].sn)) return &modules[i];
     }
     return NULL;
+}
+
+/* Reads the modules anew and finds one; a second lookup in the same call uses find_loaded, so
+ * the first one's module is not read again under it. */
+static module_t *find_module(const camod_Module *module, uint32_t type)
+{
+    load_modules();
+    return find_loaded(module, type);
 }
 
 static void to_module(const module_t *m, camod_Module *module)
@@ -408,7 +416,7 @@ int camod_InitSignerModule(camod_Module *signer, uint32_t signingLimit)
 int camod_GetDefaultSignerConfig(const camod_Module *signer, const camod_Module *root,
                                  const camod_BasicSignerConfig *basic, camod_SignerModuleConfig *config)
 {
-    module_t *s = find_module(signer, SIGNER), *r = find_module(root, ROOT);
+    module_t *s = find_module(signer, SIGNER), *r = find_loaded(root, ROOT);
     if (!s) return E_SIGNER_VALIDATION;
     if (!r) return E_ROOT_VALIDATION;
     if (!basic || !config) return E_BAD_PARAM;
@@ -423,7 +431,7 @@ int camod_GetCustomSignerConfig(const camod_Module *signer, const camod_Module *
                                 const char *password, camod_SignerModuleConfig *config)
 {
     static certdef_t d;
-    module_t *s = find_module(signer, SIGNER), *r = find_module(root, ROOT);
+    module_t *s = find_module(signer, SIGNER), *r = find_loaded(root, ROOT);
     if (!s) return E_SIGNER_VALIDATION;
     if (!r) return E_ROOT_VALIDATION;
     if (!backup || !password || !config) return E_BAD_PARAM;
@@ -467,7 +475,7 @@ int camod_ConfigSignerModule(camod_Module *signer, const camod_SignerModuleConfi
 
 int camod_ChangeSignerPassword(const camod_Module *signer, const camod_Module *root, const char *password)
 {
-    module_t *s = find_module(signer, SIGNER), *r = find_module(root, ROOT);
+    module_t *s = find_module(signer, SIGNER), *r = find_loaded(root, ROOT);
     if (!s) return E_SIGNER_VALIDATION;
     if (!r) return E_ROOT_VALIDATION;
     if (!password) return E_BAD_PARAM;
@@ -624,7 +632,7 @@ static int end_files(source_t *h, source_t *c)
 
 int camod_GetProvisionDataFromRoot(const camod_Module *signer, const camod_Module *root, camod_HCFileBuffers *buffers)
 {
-    module_t *s = find_module(signer, SIGNER), *r = find_module(root, ROOT);
+    module_t *s = find_module(signer, SIGNER), *r = find_loaded(root, ROOT);
     source_t h, c;
     if (!s) return E_SIGNER_VALIDATION;
     if (!r) return E_ROOT_VALIDATION;
