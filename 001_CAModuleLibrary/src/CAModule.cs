@@ -870,15 +870,21 @@ namespace CAModuleLibrary
                 // bytes.
                 config.signerCertTemplateMaxSize = (uint)caConfig->signerCertTemplateSize; /* offset to signerCertTemplateSize */
                 // The templates are reached through native pointers rather than fixed offsets; a
-                // nonzero size requires a valid pointer.
-                Marshal.Copy((IntPtr)(caConfig->signerCertTemplate), config.signerCertTemplate, 0, caConfig->signerCertTemplateSize);
+                // zero size skips the copy, as the pointer may then be null.
+                if (caConfig->signerCertTemplateSize > 0x00)
+                {
+                    Marshal.Copy((IntPtr)(caConfig->signerCertTemplate), config.signerCertTemplate, 0, caConfig->signerCertTemplateSize);
+                }
                 // The signer common name spans SignerCommonNameSize (60) bytes from 104, so the
                 // signer expire-years byte is at 104 + 60 = 164.
                 config.signerCommonName = Marshal.PtrToStringAnsi((IntPtr)((byte *)caConfig + 104 /* offset to signerCommonName */));
                 config.signerCommonName.TrimEnd(trimChars);
                 config.signerExpireYears = *((byte *)caConfig + 164 /* offset to signerExpireYears */);
                 config.deviceCertTemplateMaxSize = (uint)caConfig->deviceCertTemplateSize;
-                Marshal.Copy((IntPtr)(caConfig->deviceCertTemplate), config.deviceCertTemplate, 0, caConfig->deviceCertTemplateSize);
+                if (caConfig->deviceCertTemplateSize > 0x00)
+                {
+                    Marshal.Copy((IntPtr)(caConfig->deviceCertTemplate), config.deviceCertTemplate, 0, caConfig->deviceCertTemplateSize);
+                }
                 // The device common name spans DeviceCommonNameSize (65) bytes from 176, so the
                 // device expire-years byte is at 176 + 65 = 241.
                 config.deviceCommonName = Marshal.PtrToStringAnsi((IntPtr)((byte *)caConfig + 176 /* offset to deviceCommonName */));
