@@ -43,6 +43,26 @@ namespace Tests
         }
 
         [Fact]
+        public void OffsetsFollowChangesToTheTree()
+        {
+            HexParameter root = Tree();
+            HexParameter inner = new HexParameter("inner", new List<HexParameter> { new HexParameter(1, "x", "X") });
+            root.Add(inner);
+            Assert.Equal(3, root.CalcOffset("inner"));
+            root.Add(new HexParameter(1, "c", "C"));
+            Assert.Equal(4, root.CalcOffset("c"));
+            inner.Add(new HexParameter(1, "y", "Y"));
+            Assert.Equal(5, root.CalcOffset("c"));
+            root.Populate(new Hexstring("01 02 03 04 05 06 07 08"));
+            Assert.Equal(7, root.CalcOffset("c"));
+
+            root.Address = 0x100;
+            root["x"] = new HexParameter(2, "z", "Z");
+            Assert.Equal(0x105, root["z"].Address);
+            Assert.Equal(8, root.CalcOffset("c"));
+        }
+
+        [Fact]
         public void PopulatePadsToTheNextValidSizeAndFillsDepthFirst()
         {
             HexParameter root = Tree();
@@ -66,6 +86,7 @@ namespace Tests
         {
             HexParameter leaf = new HexParameter(2, "reg", "Reg", new Hexstring("12 34"));
             Assert.Equal(Nibble.Two, HexParameter.getBits<Nibble>(leaf, 0x0F00));
+            Assert.Equal(2, HexParameter.getBits<int>(leaf, 0x0F00));
             HexParameter.setBits(leaf, 0x0F00, 0xA);
             Assert.Equal("1A 34", leaf.ToString());
         }
@@ -77,6 +98,8 @@ namespace Tests
             root.Populate(new Hexstring("01 02 03 04 05"));
             HexParameter copy = new HexParameter(root);
             Assert.Equal(root.ToString(), copy.ToString());
+            copy.Address = 0x10;
+            Assert.Equal(0x12, copy["b"].Address);
             copy["a"].Populate(new Hexstring("FF FF"));
             Assert.Equal("01 02", root["a"].ToString());
 

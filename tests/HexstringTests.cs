@@ -18,6 +18,7 @@ namespace Tests
             Assert.Equal("41 42", new Hexstring("AB", true).Data);
             Assert.Equal("hi", new Hexstring("68 69").ToString());
             Assert.Equal("", Hexstring.Empty.Data);
+            Assert.Equal("41", new Hexstring('A').Data);
             Assert.Throws<System.Exception>(() => new Hexstring().Data = "xyz");
 
             Hexstring h = new Hexstring("01 02 03");
@@ -38,6 +39,8 @@ namespace Tests
             Assert.Equal(258, new Hexstring("01 02").ToInt32());
             Assert.Equal(0xFFFFFFFFu, new Hexstring("FF FF FF FF").ToUInt32());
             Assert.Equal(0x0102030405060708L, new Hexstring("01 02 03 04 05 06 07 08").ToLong());
+            Assert.Equal(0x123456789AL, new Hexstring(0x123456789AL).ToNumber());
+            Assert.Equal("78187493530", new Hexstring(0x123456789AL).ValueString);
             Assert.Equal((ushort)0xABCD, new Hexstring("AB CD").ToUInt16());
             Assert.True(new Hexstring("00 01").ToBool());
             Assert.False(Hexstring.Empty.ToBool());
@@ -53,6 +56,9 @@ namespace Tests
             Assert.True(a < new Hexstring("01 03"));
             Assert.True(a >= new Hexstring("01 02"));
             Assert.True(a <= new Hexstring("01 02"));
+            Assert.True(new Hexstring("01 00 00") > a);
+            Assert.True(new Hexstring("02") < a);
+            Assert.Contains(new Hexstring("01 02"), new System.Collections.Generic.HashSet<Hexstring> { a });
             Assert.False(a == null);
             Assert.True((Hexstring)null == null);
             Assert.Equal("01 02 03", (a + new Hexstring("03")).Data);
@@ -92,6 +98,9 @@ namespace Tests
             Assert.Equal(1, new Hexstring("30 41").IndexOf('A', 0));
             var parts = new Hexstring("01 FF 02 FF").Split(new Hexstring("FF"));
             Assert.Equal(new[] { "01", "02" }, parts.ConvertAll(p => p.Data).ToArray());
+            parts = new Hexstring("01 FF 02").Split(new Hexstring("FF"));
+            Assert.Equal(new[] { "01", "02" }, parts.ConvertAll(p => p.Data).ToArray());
+            Assert.Equal(new[] { "01 02 03" }, h.Split(new Hexstring("FF")).ConvertAll(p => p.Data).ToArray());
             Assert.Equal("0A", new Hexstring("30 41").AsciiHex2Hex().Data);
         }
 

@@ -113,6 +113,7 @@ namespace Hexstrings
                     newHex = new HexParameter(child);
                 }
                 Children.Add(newHex);
+                newHex.Parent = this;
             }
             // A copy that ended up with children is not filled from the source's hex.
             if (IsNode) {
@@ -196,7 +197,7 @@ namespace Hexstrings
                     }
                     return answer;
                 } else {
-                    return Length;
+                    return ValidSizes.Max();
                 }
             }
         }
@@ -269,7 +270,8 @@ namespace Hexstrings
         }
         /// <summary>
         /// Returns -1 when no descendant has this name. Cached results stay valid only until the
-        /// children change, which is why Add and Insert clear the cache.
+        /// children or their sizes change, which is why Add, Insert, the indexer and Populate clear
+        /// the caches of the whole tree.
         /// </summary>
         public int CalcOffset(string childName)
         {
@@ -317,6 +319,10 @@ namespace Hexstrings
                 } else {
                     return Length;
                 }
+            }
+            if (Name == childName) {
+                childReached = true;
+                return 0;
             }
             int answer = 0;
             foreach (HexParameter HP in Children) {
@@ -386,6 +392,7 @@ namespace Hexstrings
             // split among the nodes.
             hex2 = hex2.Packed;
             this.InitDepthFirst(hex2);
+            Root.ClearOffsetCaches();
         }
 
         public List<HexParameter> FlattenTree()
@@ -457,14 +464,24 @@ namespace Hexstrings
         {
             Children.Add(hp);
             hp.Parent = this;
-            this.offsetCache.Clear();
+            Root.ClearOffsetCaches();
         }
 
         public virtual void Insert<T>(int index, T hp) where T : HexParameter
         {
             Children.Insert(index, hp);
             hp.Parent = this;
-            this.offsetCache.Clear();
+            Root.ClearOffsetCaches();
+        }
+
+        // Offsets are cached at every level relative to that level, so a change anywhere in the
+        // tree can move offsets cached above it or beside it.
+        private void ClearOffsetCaches()
+        {
+            offsetCache.Clear();
+            foreach (HexParameter HP in Children) {
+                HP.ClearOffsetCaches();
+            }
         }
 
         /// <summary>
@@ -482,13 +499,14 @@ namespace Hexstrings
                 return ChildParameterByName(childName);
             }
             // Throws when no child has this name, or when the match has no parent, such as the
-            // root itself. The replacement's Parent is not set and the offset cache is not
-            // cleared.
+            // root itself.
             set {
                 HexParameter temp = ChildParameterByName(childName);
                 HexParameter parent = temp.Parent;
                 int childindex = temp.Parent.Children.FindIndex((HexParameter hp) => { return hp.Equals(temp); });
                 parent.Children[childindex] = value;
+                value.Parent = parent;
+                Root.ClearOffsetCaches();
             }
         }
         public virtual IEnumerator GetEnumerator()
@@ -522,15 +540,16 @@ namespace Hexstrings
         /// <returns>bits in desired output type</returns>
         public static DefinitionType getBits<DefinitionType>(HexParameter hp, long mask)
         {
-            // The whole parameter is read as one long, so it must fit within 8 bytes. The cast
-            // through Enum.ToObject requires DefinitionType to be an enum type.
+            // The whole parameter is read as one long, so it must fit within 8 bytes. An enum type
+            // goes through Enum.ToObject, a primitive one through Convert.ChangeType.
             long longValue = hp.ToHexstring().ToLong();
             long definition = longValue & mask;                     //get bits where register equals one in the mask bitmap
             Hexstring temp = new Hexstring(definition);     //build hexstring out of that
             // The masked bits are shifted down to bit 0. Example: mask 0x0F00 and value 0x0A00
             // give 0xA.
             definition >>= temp.ShiftNumBits(mask);                  // shift right by the number of zero starting bits in the mask
-            DefinitionType answer = (DefinitionType)Enum.ToObject(typeof(DefinitionType), definition);   //convert to the requested type
+            DefinitionType answer = typeof(DefinitionType).IsEnum ? (DefinitionType)Enum.ToObject(typeof(DefinitionType), definition)
+                : (DefinitionType)Convert.ChangeType(definition, typeof(DefinitionType));   //convert to the requested type
             return answer;
         }
 

@@ -94,7 +94,7 @@ namespace Hexstrings
 		}
 		public Hexstring(char s1) 
 		{ 
-			data = new byte[2];
+			data = new byte[1];
 			data[0] = (byte)s1;
 		}
 
@@ -569,7 +569,7 @@ namespace Hexstrings
         [DebuggerStepThrough]
 		public long ToNumber()
 		{
-			int i1 = 0;
+			long i1 = 0;
 			int i2 = 0;
 			// Reads at most the first 8 bytes as big-endian. Shorter data yields a smaller value,
 			// and later bytes are ignored.
@@ -587,7 +587,7 @@ namespace Hexstrings
 				i1 <<= 8;
 				i1 += data[ix];
 			}
-			return (long )i1;
+			return i1;
 		}
         [DebuggerStepThrough]
 		public Int32 ToInt32()
@@ -894,6 +894,10 @@ namespace Hexstrings
 			    {
 				    retVal = false;
 			    }
+			    else if (h1.Length > h2.Length)
+			    {
+				    retVal = true;
+			    }
 			    else if (h1.Length == h2.Length)
 			    {
 				    // Equal lengths are compared byte by byte from the first byte, and the first
@@ -920,6 +924,10 @@ namespace Hexstrings
 			    if (h1.Length > h2.Length)
 			    {
 				    retVal = false;
+			    }
+			    else if (h1.Length < h2.Length)
+			    {
+				    retVal = true;
 			    }
 			    else if (h1.Length == h2.Length)
 			    {
@@ -1244,7 +1252,7 @@ namespace Hexstrings
         public override bool Equals(object op1)
         {
             bool b = false;
-            if (this.Data == ((Hexstring)op1).Data)
+            if ((op1 is Hexstring) && (this.Data == ((Hexstring)op1).Data))
             {
                 b = true;
             }
@@ -1252,7 +1260,7 @@ namespace Hexstrings
         }
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return Data.GetHashCode();
         }
 
 		/// <summary>
@@ -1609,6 +1617,12 @@ namespace Hexstrings
                 // Advancing by at least 1 keeps an empty delimiter from looping forever.
                 start = next + Math.Max(delimiter.Length, 1);
                 next = IndexOf(delimiter, start);
+            }
+            // The bytes after the last delimiter, or all of them when there is none, are the
+            // last segment; a delimiter at the very end adds no empty one.
+            if (start < data.Length)
+            {
+                hs.Add(this.Substring(start));
             }
 
             return hs;
