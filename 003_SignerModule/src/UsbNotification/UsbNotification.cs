@@ -110,6 +110,8 @@ namespace SignerModule.UsbNotification
             // Flags value 0 marks the recipient as a window handle, so notifications arrive as
             // WM_DEVICECHANGE messages to that window.
             notificationHandle = RegisterDeviceNotification(windowHandle, buffer, 0);
+            // The filter is copied by the call, so the buffer is freed once it returns.
+            Marshal.FreeHGlobal(buffer);
         }
         #endregion
 

@@ -337,7 +337,7 @@ namespace SignerModule.ViewModels
         /// <summary>
         /// Opens the advanced dialog with this object as its data context, so edits reach the model
         /// while it is open. The values are captured first and written back when the dialog ends
-        /// with false or null.
+        /// with false or null; loading a backup ends it with true.
         /// </summary>
         private void ShowAdvancedDialog()
         {
@@ -371,8 +371,9 @@ namespace SignerModule.ViewModels
                 // Cancel Button
                 // Retrieve Stored Information On Entering Advanced Configuration
 
-                // Signing Limits
-                this.SignerSigningLimit = this.signerSigningLimit;
+                // Signing Limits -- written to the model directly, as the stored limit may be one
+                // that the validating setter rejects, such as 0.
+                this.signerModuleViewModel.SignerSigningLimit = Convert.ToUInt32(this.signerSigningLimit);
 
                 // Expiration -- Signer
                 if (this.signerExpirationChecked == true)
@@ -487,7 +488,9 @@ namespace SignerModule.ViewModels
                 if (dialogResult == true)
                 {
                     // This is the advanced dialog field, not the local OpenFileDialog. It is
-                    // closed before the backup is loaded.
+                    // closed before the backup is loaded, with a true result so that the Cancel
+                    // branch does not restore the values that the backup brings.
+                    this.dialog.DialogResult = true;
                     this.dialog.Close();
                     this.signerModuleViewModel.DialogInitialDirectory = new FileInfo(dialog.FileName).DirectoryName;
                     this.signerModuleViewModel.LoadBackupFile(dialog.FileName);

@@ -285,9 +285,9 @@ namespace SignerModule.ViewModels
                 RaisePropertyChanged(() => CanMoveToNextPage);
 
                 // The module name follows the signer common name until a backup is loaded or
-                // ModuleNameUpdated is set. ResetApplication clears ModuleNameUpdated before
-                // assigning the example common name, so after a reset ModuleName equals that
-                // example text.
+                // ModuleNameUpdated is set. ResetApplication clears ModuleNameUpdated and
+                // IsBackupFileLoaded before assigning the example common name, so after a reset
+                // ModuleName equals that example text.
                 if (!IsBackupFileLoaded && !ModuleNameUpdated)
                 {
                     ModuleName = String.Format("{0}", SignerCommonName);
@@ -917,7 +917,7 @@ namespace SignerModule.ViewModels
             }
             catch (Exception)
             {
-                App.MainApp.ShowMessageBoxError(Strings.SignerModule_Error_Save_Backup_File);
+                App.MainApp.ShowMessageBoxError(Strings.SignerModule_Error_Load_Backup_File);
             }
         }
 
@@ -1399,7 +1399,8 @@ namespace SignerModule.ViewModels
                             e.Result = Strings.SignerModule_Error_Load_Backup_File;
                         }
 
-                        // Closing the reader also closes the underlying file stream.
+                        // Closing the reader also closes the underlying file stream; the finally
+                        // block closes it when an exception comes first.
                         binaryReader.Close();
 
                         break;
@@ -1417,6 +1418,13 @@ namespace SignerModule.ViewModels
             catch (Exception)
             {
                 e.Result = Strings.SignerModule_Error_Load_Backup_File;
+            }
+            finally
+            {
+                if (fileStream != null)
+                {
+                    fileStream.Close();
+                }
             }
         }
 
@@ -1495,6 +1503,13 @@ namespace SignerModule.ViewModels
             catch (Exception)
             {
                 e.Result = Strings.SignerModule_Error_Save_Backup_File;
+            }
+            finally
+            {
+                if (fileStream != null)
+                {
+                    fileStream.Close();
+                }
             }
         }
 
@@ -1654,6 +1669,13 @@ namespace SignerModule.ViewModels
             {
                 e.Result = Strings.SignerModule_Error_Save_Cert_File;
             }
+            finally
+            {
+                if (fileStream != null)
+                {
+                    fileStream.Close();
+                }
+            }
         }
 
         private void SaveCertificateFileCompleted(Object sender, RunWorkerCompletedEventArgs e)
@@ -1774,6 +1796,7 @@ namespace SignerModule.ViewModels
             RootModuleInformation = String.Empty;
 
             ModuleNameUpdated = false;
+            IsBackupFileLoaded = false;
             ModuleName = String.Empty;
             SignerCommonName = Strings.SignerModule_Example_Signer_Common_Name_Text;
             DeviceCommonName = Strings.SignerModule_Example_Device_Common_Name_Text;
@@ -1787,7 +1810,6 @@ namespace SignerModule.ViewModels
             SignerExpiration = 0;
             DeviceExpiration = 0;
             
-            IsBackupFileLoaded = false;
             DialogInitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
 
             // Dropping the list makes the next Pages access build fresh page view models. The
@@ -1918,12 +1940,22 @@ namespace SignerModule.ViewModels
             FileStream fileStream = null;
             BinaryWriter binaryWriter = null;
 
-            fileStream = new FileStream(fileName, FileMode.Create, FileAccess.Write);
-            binaryWriter = new BinaryWriter(fileStream);
-            // ASCII encoding replaces every character outside 0 to 127 with '?', so the files
-            // contain only 7-bit text.
-            binaryWriter.Write(Encoding.ASCII.GetBytes(data));
-            binaryWriter.Close();
+            try
+            {
+                fileStream = new FileStream(fileName, FileMode.Create, FileAccess.Write);
+                binaryWriter = new BinaryWriter(fileStream);
+                // ASCII encoding replaces every character outside 0 to 127 with '?', so the files
+                // contain only 7-bit text.
+                binaryWriter.Write(Encoding.ASCII.GetBytes(data));
+                binaryWriter.Close();
+            }
+            finally
+            {
+                if (fileStream != null)
+                {
+                    fileStream.Close();
+                }
+            }
         }
 
         #endregion // Private methods
