@@ -90,28 +90,22 @@ namespace CAModuleLibrary
         private static unsafe int ManagedCopyModule(camod_Module * caModule, Module module)
         {
             char[] trimChars = { '\0' };
-            // Returns 0 on success and 0x103 when either the native pointer or the managed target
-            // is null; the same codes are used by every copy helper below.
+            // Returns 0 on success and CAMod_E_Bad_Param when either the native pointer or the
+            // managed target is null; the same codes are used by every copy helper below.
             if ((caModule != null) && (module != null))
             {
-                // The name is read last in the native layout, at offset 84, after the two 4-byte
-                // enum fields at 76 and 80; PtrToStringAnsi stops at the first NUL, so the native
-                // name must be NUL-terminated within its buffer.
-                module.name = Marshal.PtrToStringAnsi(new IntPtr((byte *)caModule + 84 /* Offset to name */));
+                // PtrToStringAnsi stops at the first NUL, so the native name must be NUL-terminated
+                // within its buffer.
+                module.name = Marshal.PtrToStringAnsi((IntPtr)caModule->name);
                 module.name.TrimEnd(trimChars);
-                // The serial number sits at offset 0 of the native module and is 9 bytes, matching
-                // SerialNumberSize, so the version string starts right after it at offset 9.
-                Marshal.Copy(new IntPtr(caModule), module.moduleSN, 0, 9);
-                module.version = Marshal.PtrToStringAnsi(new IntPtr((byte *)caModule + 9 /* Offset to version */));
+                Marshal.Copy((IntPtr)caModule->moduleSN, module.moduleSN, 0, (int)SerialNumberSize);
+                module.version = Marshal.PtrToStringAnsi((IntPtr)caModule->version);
                 module.version.TrimEnd(trimChars);
-                // Offset 76 follows the 9-byte serial and the 64-byte version (9 + 64 = 73),
-                // rounded up to the next 4-byte boundary for the int type field; status follows at
-                // 80 and the name at 84.
-                module.type = (ModuleType)(*(int *)((byte *)caModule + 76 /* Offset to type */));
-                module.status = (ModuleStatus)(*(int *)((byte *)caModule + 80 /* Offset to status */));
+                module.type = (ModuleType)caModule->type;
+                module.status = (ModuleStatus)caModule->status;
                 return 0;
             }
-            return 0x103;
+            return CAModuleError.CAMod_E_Bad_Param;
         }
 
         // This is the encompassing certificate class that holds the configuration of a root.
@@ -161,7 +155,7 @@ namespace CAModuleLibrary
                 Marshal.Copy(new IntPtr((byte *)caConfig + 66 /* Offset to cert */), config.cert, 0, config.certSize);
                 return 0;
             }
-            return 0x103;
+            return CAModuleError.CAMod_E_Bad_Param;
         }
 
 
@@ -228,7 +222,7 @@ namespace CAModuleLibrary
                 Marshal.Copy(new IntPtr((byte *)caConfig + 1154 /* Offset to signer module MAC secret */), config.signerModuleMacSecret, 0, config.signerModuleMacSecret.Length);
                 return 0;
             }
-            return 0x103;
+            return CAModuleError.CAMod_E_Bad_Param;
         }
 
 
@@ -305,26 +299,22 @@ namespace CAModuleLibrary
             {
                 // Copy from the CA module entry to the managed module info.
                 Marshal.Copy(new IntPtr(caInfo), info.moduleId, 0, info.moduleId.Length);
-                // The 64-byte module ID fills offsets 0-63, so the public key is at 64, the
-                // 32-byte access key at 64 + 64 = 128 and the 32-byte MAC secret at 128 + 32 =
-                // 160.
-                Marshal.Copy(new IntPtr((byte *)caInfo + 64 /* Offset to public key */), info.signingPublicKey, 0, info.signingPublicKey.Length);
-                Marshal.Copy(new IntPtr((byte *)caInfo + 128 /* Offset to access key */), info.signerModuleAccessKey, 0, info.signerModuleAccessKey.Length);
-                Marshal.Copy(new IntPtr((byte *)caInfo + 160 /* Offset to MAC secret */), info.signerModuleMacSecret, 0, info.signerModuleMacSecret.Length);
-                info.signingLimit = (uint)caInfo->signingLimit;
-                info.signingCount = (uint)caInfo->signingCount;
+                Marshal.Copy((IntPtr)caInfo->signingPublicKey, info.signingPublicKey, 0, info.signingPublicKey.Length);
+                Marshal.Copy((IntPtr)caInfo->signerModuleAccessKey, info.signerModuleAccessKey, 0, info.signerModuleAccessKey.Length);
+                Marshal.Copy((IntPtr)caInfo->signerModuleMacSecret, info.signerModuleMacSecret, 0, info.signerModuleMacSecret.Length);
+                info.signingLimit = caInfo->signingLimit;
+                info.signingCount = caInfo->signingCount;
                 info.rootIndex = caInfo->rootIndex;
-                // The 64-byte name starts at 201, one byte after the rootIndex byte at 200, and
-                // ends at 264; the cert bytes begin at 268.
-                info.name = Marshal.PtrToStringAnsi(new IntPtr((byte *)caInfo + 201 /* Offset to name */));
+                info.name = Marshal.PtrToStringAnsi((IntPtr)caInfo->name);
                 info.name.TrimEnd(trimChars);
                 info.certSize = caInfo->certSize;
                 // certSize comes straight from native memory and is used as the copy length, so it
-                // must not exceed the managed cert array of MaxCertificateSize bytes.
+                // must not exceed the managed cert array of MaxCertificateSize bytes. The cert
+                // bytes begin at 268, after the 2-byte certSize at 266.
                 Marshal.Copy(new IntPtr((byte *)caInfo + 268 /* Offset to cert */), info.cert, 0, info.certSize);
                 return 0;
             }
-            return 0x103;
+            return CAModuleError.CAMod_E_Bad_Param;
         }
 
 
@@ -364,13 +354,11 @@ namespace CAModuleLibrary
             if ((caEntry != null) && (entry != null))
             {
                 // Copy from the CA module entry to the managed entry.
-                entry.signTimePosix = (uint)caEntry->signTimePosix;
-                // The POSIX time is a 4-byte field at offset 0, so the 64-byte signer public key
-                // starts at offset 4.
-                Marshal.Copy(new IntPtr((byte *)caEntry + 4 /* Offset to public key */), entry.publicKey, 0, entry.publicKey.Length);
+                entry.signTimePosix = caEntry->signTimePosix;
+                Marshal.Copy((IntPtr)caEntry->publicKey, entry.publicKey, 0, entry.publicKey.Length);
                 return 0;
             }
-            return 0x103;
+            return CAModuleError.CAMod_E_Bad_Param;
         }
 
         public enum ModuleType
@@ -430,11 +418,11 @@ namespace CAModuleLibrary
                 location.zone = (AtcaCertDeviceZone)caLocation->zone;
                 location.slot = caLocation->slot;
                 location.isGenKey = caLocation->is_genkey;
-                location.offset = (ushort)caLocation->offset;
-                location.count = (ushort)caLocation->count;
+                location.offset = caLocation->offset;
+                location.count = caLocation->count;
                 return 0;
             }
-            return 0x103;
+            return CAModuleError.CAMod_E_Bad_Param;
         }
         // Copies the configuration device location into a native atcacert_device_loc_s.
         private static unsafe int UnmanagedCopyAtcaCertDeviceLoc(AtcaCertDeviceLoc location, atcacert_device_loc_s * caLocation)
@@ -448,7 +436,7 @@ namespace CAModuleLibrary
                 caLocation->count = location.count;
                 return 0;
             }
-            return 0x103;
+            return CAModuleError.CAMod_E_Bad_Param;
         }
 
         // Defines the location where the certificate components are. Used if that
@@ -477,11 +465,11 @@ namespace CAModuleLibrary
         {
             if ((caLocation != null) && (location != null))
             {
-                location.offset = (ushort)caLocation->offset;
-                location.count = (ushort)caLocation->count;
+                location.offset = caLocation->offset;
+                location.count = caLocation->count;
                 return 0;
             }
-            return 0x103;
+            return CAModuleError.CAMod_E_Bad_Param;
         }
         // Copies the configuration certificate location into a native atcacert_cert_loc_s.
         private static unsafe int UnmanagedCopyAtcaCertCertLoc(AtcaCertCertLoc location, atcacert_cert_loc_s * caLocation)
@@ -492,7 +480,7 @@ namespace CAModuleLibrary
                 caLocation->count = location.count;
                 return 0;
             }
-            return 0x103;
+            return CAModuleError.CAMod_E_Bad_Param;
         }
 
         //Regular Certificate Element Defining Structure:
@@ -534,22 +522,20 @@ namespace CAModuleLibrary
                 // Copy from the CA module element to an internal element in the internal signer configuration.
                 element.id = Marshal.PtrToStringAnsi((IntPtr)caElement);
                 element.id.TrimEnd(trimChars);
-                // The 16-byte ID occupies offsets 0-15, so the 10-byte device location starts at
-                // 16 and the 4-byte cert location at 16 + 10 = 26, giving a 30-byte element.
-                retVal = ManagedCopyAtcaCertDeviceLoc((atcacert_device_loc_s *)((byte *)caElement + 16), element.deviceLocation);
+                retVal = ManagedCopyAtcaCertDeviceLoc(&caElement->device_loc, element.deviceLocation);
                 if (retVal != 0)
                 {
                     return retVal;
                 }
-                if (((byte *)caElement + 26 /* cert location */ ) != null && element.certLocation != null)
+                if (&caElement->cert_loc != null && element.certLocation != null)
                 {
-                    element.certLocation.offset = ((atcacert_cert_loc_s *)((byte *)caElement + 26))->offset;
-                    element.certLocation.count = ((atcacert_cert_loc_s *)((byte *)caElement + 26))->count;
+                    element.certLocation.offset = caElement->cert_loc.offset;
+                    element.certLocation.count = caElement->cert_loc.count;
                     return 0;
                 }
-                return 0x103;
+                return CAModuleError.CAMod_E_Bad_Param;
             }
-            return 0x103;
+            return CAModuleError.CAMod_E_Bad_Param;
         }
 
 
@@ -659,7 +645,7 @@ namespace CAModuleLibrary
                 publicKeyDeviceLocation = new AtcaCertDeviceLoc();
                 compressedCertDeviceLocation = new AtcaCertDeviceLoc();
                 // Each slot gets its own instance so the copy helpers can fill it in place; a null
-                // slot would make them return 0x103.
+                // slot would make them return CAMod_E_Bad_Param.
                 standardCertElements = new AtcaCertCertLoc[MaxStandardCertElementSize];
                 for (i = 0; i < MaxStandardCertElementSize; i++)
                 {
@@ -689,52 +675,46 @@ namespace CAModuleLibrary
                 // error return they may already be updated while later fields are not.
                 cert.certElementsCount = caCert->cert_elements_count;
                 cert.certTemplateSize = caCert->cert_template_size;
-                // The device location for the serial number begins at offset 11 of the native
-                // definition; the tbs cert location follows at 29, expire_years at 33, the public
-                // key location at 34, the compressed cert location at 34 + 10 = 44 and the
-                // standard elements at 44 + 10 = 54.
-                retVal = ManagedCopyAtcaCertDeviceLoc((atcacert_device_loc_s *)((byte *)caCert + 0 /* offset to cert_sn_dev_loc */ + 11), cert.certSnDeviceLocation);
+                retVal = ManagedCopyAtcaCertDeviceLoc(&caCert->cert_sn_dev_loc, cert.certSnDeviceLocation);
                 if (retVal != 0)
                 {
                     return retVal;
                 }
                 cert.issueDateFormat = (AtcaCertDateFormat)caCert->issue_date_format;
                 cert.expireDateFormat = (AtcaCertDateFormat)caCert->expire_date_format;
-                if (((byte *)caCert + 29) != null && cert.tbsCertLocation != null)
+                if (&caCert->tbs_cert_loc != null && cert.tbsCertLocation != null)
                 {
-                    cert.tbsCertLocation.offset = ((atcacert_cert_loc_s *)((byte *)caCert + 29))->offset;
-                    cert.tbsCertLocation.count = ((atcacert_cert_loc_s *)((byte *)caCert + 29))->count;
+                    cert.tbsCertLocation.offset = caCert->tbs_cert_loc.offset;
+                    cert.tbsCertLocation.count = caCert->tbs_cert_loc.count;
                 }
                 else
                 {
-                    return 0x103;
+                    return CAModuleError.CAMod_E_Bad_Param;
                 }
                 cert.expireYears = caCert->expire_years;
-                retVal = ManagedCopyAtcaCertDeviceLoc((atcacert_device_loc_s *)((byte *)caCert + 0 /* offset to public_key_dev_loc */ + 34), cert.publicKeyDeviceLocation);
+                retVal = ManagedCopyAtcaCertDeviceLoc(&caCert->public_key_dev_loc, cert.publicKeyDeviceLocation);
                 if (retVal != 0)
                 {
                     return retVal;
                 }
-                retVal = ManagedCopyAtcaCertDeviceLoc((atcacert_device_loc_s *)((byte *)caCert + 0 /* offset to comp_cert_dev_loc */ + 44), cert.compressedCertDeviceLocation);
+                retVal = ManagedCopyAtcaCertDeviceLoc(&caCert->comp_cert_dev_loc, cert.compressedCertDeviceLocation);
                 if (retVal != 0)
                 {
                     return retVal;
                 }
-                atcacert_cert_loc_s * tmpPtr;
-                tmpPtr = (atcacert_cert_loc_s * )((byte *)(caCert) + 0 /* offset to std_cert_elements */ + 54);
-                // Exactly eight 4-byte standard element locations are read (54 + 8 * 4 = 86),
-                // matching MaxStandardCertElementSize; the managed array must hold at least eight
-                // entries.
-                for (int i = 0; i < 8; ++i)
+                atcacert_cert_loc_s * caStandardElement = (atcacert_cert_loc_s *)caCert->std_cert_elements;
+                // Exactly MaxStandardCertElementSize (eight) standard element locations are read;
+                // the managed array must hold at least that many entries.
+                for (int i = 0; i < MaxStandardCertElementSize; ++i)
                 {
-                    if (tmpPtr != null && cert.standardCertElements[i] != null)
+                    if (caStandardElement != null && cert.standardCertElements[i] != null)
                     {
-                        cert.standardCertElements[i].offset = tmpPtr->offset;
-                        cert.standardCertElements[i].count = tmpPtr->count;
-                        ++tmpPtr;
+                        cert.standardCertElements[i].offset = caStandardElement->offset;
+                        cert.standardCertElements[i].count = caStandardElement->count;
+                        ++caStandardElement;
                         continue;
                     }
-                    return 0x103;
+                    return CAModuleError.CAMod_E_Bad_Param;
                 }
                 // When the native element pointer is null, no elements are copied and the managed
                 // elements keep whatever they held before.
@@ -742,16 +722,15 @@ namespace CAModuleLibrary
                 {
                     if (cert.certElementsCount > 0U)
                     {
-                        // Native elements are stepped with a 30-byte stride, the size of one
-                        // native cert element (16 + 10 + 4); if the native count exceeds the
-                        // managed array length (16 by default), the loop stops early while
-                        // certElementsCount still keeps the native count.
+                        // If the native count exceeds the managed array length (16 by default),
+                        // the loop stops early while certElementsCount still keeps the native
+                        // count.
                         for (int i = 0; i < cert.certElementsCount; ++i)
                         {
                             if (i < cert.certElements.Length)
                             {
                                 retVal = ManagedCopyAtcaCertCertElement(
-                                    (atcacert_cert_element_s *)(((byte *)(caCert->cert_elements)) + i * 30 /* Size of a cert element */), cert.certElements[i]);
+                                    caCert->cert_elements + i, cert.certElements[i]);
                                 if (retVal != 0)
                                 {
 
@@ -775,7 +754,7 @@ namespace CAModuleLibrary
                
                 return 0;
             }
-            return 0x103;
+            return CAModuleError.CAMod_E_Bad_Param;
         }
 
 
@@ -861,14 +840,13 @@ namespace CAModuleLibrary
                 // Copy from the CA module configuration to a managed signer config.
                 config.name = Marshal.PtrToStringAnsi((IntPtr)caConfig);
                 config.name.TrimEnd(trimChars);
-                // The native name is 64 bytes, so the signing password begins at offset 64.
-                config.signingPassword = Marshal.PtrToStringAnsi((IntPtr)((byte *)caConfig + 64 /* offset to signing_password */));
+                config.signingPassword = Marshal.PtrToStringAnsi((IntPtr)caConfig->signingPassword);
                 config.name.TrimEnd(trimChars);
 
                 // The native template size is stored as the max size and also used as the copy
                 // length, so it must not exceed the managed template array of MaxCertificateSize
                 // bytes.
-                config.signerCertTemplateMaxSize = (uint)caConfig->signerCertTemplateSize; /* offset to signerCertTemplateSize */
+                config.signerCertTemplateMaxSize = (uint)caConfig->signerCertTemplateSize;
                 // The templates are reached through native pointers rather than fixed offsets; a
                 // zero size skips the copy, as the pointer may then be null.
                 if (caConfig->signerCertTemplateSize > 0x00)
@@ -892,7 +870,7 @@ namespace CAModuleLibrary
                 config.deviceExpireYears = *((byte *)caConfig + 241 /* offset to deviceExpireYears */);
                 return 0;
             }
-            return 0x103;
+            return CAModuleError.CAMod_E_Bad_Param;
         }
 
         // This is the signer module configuration structure.
@@ -970,16 +948,12 @@ namespace CAModuleLibrary
                 // Copy from the CA module configuration to a managed signer configuration.
                 config.name = Marshal.PtrToStringAnsi((IntPtr)caConfig);
                 config.name.TrimEnd(trimChars);
-                Marshal.Copy(new IntPtr((byte *)caConfig + 64 /* Offset to signerId */), config.signerId, 0, config.signerId.Length);
-                Marshal.Copy(new IntPtr((byte *)caConfig + 66 /* Offset to rootId */), config.rootId, 0, config.rootId.Length);
-                Marshal.Copy(new IntPtr((byte *)caConfig + 130 /* Offset to rootSN */), config.rootSN, 0, config.rootSN.Length);
-                Marshal.Copy(new IntPtr((byte *)caConfig + 139 /* Offset to caPublicKey */), config.caPublicKey, 0, config.caPublicKey.Length);
+                Marshal.Copy((IntPtr)caConfig->signerId, config.signerId, 0, config.signerId.Length);
+                Marshal.Copy((IntPtr)caConfig->rootId, config.rootId, 0, config.rootId.Length);
+                Marshal.Copy((IntPtr)caConfig->rootSN, config.rootSN, 0, config.rootSN.Length);
+                Marshal.Copy((IntPtr)caConfig->caPublicKey, config.caPublicKey, 0, config.caPublicKey.Length);
                 int retVal;
-                // The fixed fields before the definition are name 64, signerId 2, rootId 64,
-                // rootSN 9 and caPublicKey 64, ending at 64 + 2 + 64 + 9 + 64 = 203; the two
-                // definitions are sizeof(atcacert_def_s) apart, 97 bytes with 4-byte pointers and
-                // 105 with 8-byte pointers, so the fields after them are reached by name.
-                retVal = ManagedCopyAtcaCertDef((atcacert_def_s *)((byte *)caConfig + 203 /* Offset to signerCertDef */), config.signerCertDefinition);
+                retVal = ManagedCopyAtcaCertDef(&caConfig->signerCertDef, config.signerCertDefinition);
                 if (retVal != 0)
                 {
                     return retVal;
@@ -991,15 +965,13 @@ namespace CAModuleLibrary
                 {
                     return retVal;
                 }
-                // The password follows the device definition and spans 32 bytes, followed by the
-                // 32-byte access key and the MAC secret.
                 config.signingPassword = Marshal.PtrToStringAnsi((IntPtr)caConfig->signingPassword);
                 config.name.TrimEnd(trimChars);
                 Marshal.Copy(new IntPtr(caConfig->accessKey), config.accessKey, 0, config.accessKey.Length);
                 Marshal.Copy(new IntPtr(caConfig->macSecret), config.macSecret, 0, config.macSecret.Length);
                 return 0;
             }
-            return 0x103;
+            return CAModuleError.CAMod_E_Bad_Param;
         }
 
 
@@ -1074,22 +1046,15 @@ namespace CAModuleLibrary
                 // Copy from the CA module backup to a managed signer backup.
                 backup.name = Marshal.PtrToStringAnsi((IntPtr)caBackup);
                 backup.name.Trim(trimChars);
-                backup.signingLimit = (uint)caBackup->signingLimit;
-                // The 64-byte name is followed by a 4-byte signing limit at 64, so the public key
-                // starts at 68 and ends at 131; isFixed is the byte at 132 and the signer
-                // definition starts at 133.
-                Marshal.Copy(new IntPtr((byte *)caBackup + 68 /* Offset to signerPublicKey */), backup.signerPublicKey, 0, backup.signerPublicKey.Length);
+                backup.signingLimit = caBackup->signingLimit;
+                Marshal.Copy((IntPtr)caBackup->signerPublicKey, backup.signerPublicKey, 0, backup.signerPublicKey.Length);
                 backup.isFixed = caBackup->isFixed;
-                // The signer common name starts where the signer definition ends and spans 65
-                // bytes; the device definition follows it, and the device common name follows
-                // that. The definitions' size depends on the pointer size, so these are reached by
-                // name.
                 backup.signerCommonName = Marshal.PtrToStringAnsi((IntPtr)caBackup->signerCommonName);
                 backup.signerCommonName.Trim(trimChars);
                 backup.deviceCommonName = Marshal.PtrToStringAnsi((IntPtr)caBackup->deviceCommonName);
                 backup.deviceCommonName.Trim(trimChars);
                 int retVal;
-                retVal = ManagedCopyAtcaCertDef((atcacert_def_s *)((byte *)caBackup + 133 /* Offset to signerCertDef */), backup.signerCertDefinition);
+                retVal = ManagedCopyAtcaCertDef(&caBackup->signerCertDef, backup.signerCertDefinition);
                 if (retVal != 0)
                 {
                     return retVal;
@@ -1099,7 +1064,7 @@ namespace CAModuleLibrary
                 // definitions were copied.
                 return retVal;
             }
-            return 0x103;
+            return CAModuleError.CAMod_E_Bad_Param;
         }
 
 
@@ -1149,7 +1114,7 @@ namespace CAModuleLibrary
                 buffers.cFileContents.Trim(trimChars);
                 return 0;
             }
-            return 0x103;
+            return CAModuleError.CAMod_E_Bad_Param;
         }
 
         // This is the token holder for messages, which lets multiple error
@@ -1200,7 +1165,7 @@ namespace CAModuleLibrary
                         // IndexOutOfRangeException.
                         messages.warnings[i] = Marshal.PtrToStringAnsi(new IntPtr(caMessages->warnings[i]));
                     }
-                    messages.warningsCount = (uint)caMessages->warningsCount;
+                    messages.warningsCount = caMessages->warningsCount;
                 }
                 // As with warnings, a zero count leaves existing managed errors untouched and a
                 // count above 64 throws.
@@ -1211,11 +1176,11 @@ namespace CAModuleLibrary
                     {
                         messages.errors[i] = Marshal.PtrToStringAnsi(new IntPtr(caMessages->errors[i]));
                     }
-                    messages.errorsCount = (uint)caMessages->errorsCount;
+                    messages.errorsCount = caMessages->errorsCount;
                 }
                 return 0;
             }
-            return 0x103;
+            return CAModuleError.CAMod_E_Bad_Param;
         }
 
 

@@ -17,8 +17,8 @@ namespace CAModuleLibrary
 
         #region Native structs
 
-        // The certificate definition structs are packed to one byte, as the offsets in the copy
-        // helpers say.
+        // The certificate definition structs are packed to one byte, as the native library lays
+        // them out.
         [StructLayout(LayoutKind.Sequential, Pack = 1)]
         private struct atcacert_device_loc_s
         {
@@ -582,7 +582,7 @@ namespace CAModuleLibrary
                 UnmanagedCopyString(module.name, caModule->name, NameSize);
                 return 0;
             }
-            return 0x103;
+            return CAModuleError.CAMod_E_Bad_Param;
         }
 
         private static unsafe int UnmanagedCopyModules(Module signer, camod_Module * caSigner, Module root, camod_Module * caRoot)
@@ -608,7 +608,7 @@ namespace CAModuleLibrary
         {
             if ((cert == null) || (caCert == null))
             {
-                return 0x103;
+                return CAModuleError.CAMod_E_Bad_Param;
             }
             AllocAtcaCertDef(caCert, native);
             caCert->type = (int)cert.type;
@@ -643,7 +643,7 @@ namespace CAModuleLibrary
                 caCert->cert_template = native.Alloc(cert.certTemplateSize);
             }
             Marshal.Copy(cert.certTemplate, 0, (IntPtr)caCert->cert_template, cert.certTemplateSize);
-            return retVal == 0 ? 0 : 0x103;
+            return retVal == 0 ? 0 : CAModuleError.CAMod_E_Bad_Param;
         }
 
         // Copies the managed basic signer config into a native one, field by field.
@@ -665,7 +665,7 @@ namespace CAModuleLibrary
                 caConfig->deviceExpireYears = config.deviceExpireYears;
                 return 0;
             }
-            return 0x103;
+            return CAModuleError.CAMod_E_Bad_Param;
         }
 
         // Copies the managed signer config into a native signer config.
@@ -688,7 +688,7 @@ namespace CAModuleLibrary
                 }
                 return UnmanagedCopyAtcaCertDef(config.deviceCertDefinition, &caConfig->deviceCertDef, native);
             }
-            return 0x103;
+            return CAModuleError.CAMod_E_Bad_Param;
         }
 
         // Copies the managed signer backup into a native signer backup.
@@ -710,7 +710,7 @@ namespace CAModuleLibrary
                 }
                 return UnmanagedCopyAtcaCertDef(backup.deviceCertDefinition, &caBackup->deviceCertDef, native);
             }
-            return 0x103;
+            return CAModuleError.CAMod_E_Bad_Param;
         }
 
         // Native file buffers of MaxFileNameSize and MaxFileContentsSize for the native side to
