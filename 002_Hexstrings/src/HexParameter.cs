@@ -103,7 +103,6 @@ namespace Hexstrings
                         throw new Exception(string.Format("Copy Constructor for {0} threw exception: {1}", type.Name, e.ToString()));
                     }
                 } else {
-                    ConstructorInfo[] infos = type.GetConstructors();
                     ConstructorInfo emptyConstructor = type.GetConstructor(new Type[] { });
                     if (emptyConstructor != null) {
                         newHex = emptyConstructor.Invoke(new object[] { }) as HexParameter;
@@ -150,8 +149,6 @@ namespace Hexstrings
                 return Children.Count == 0;
             }
         }
-
-        private Dictionary<int, List<int>> ShortcutDictionary { get; set; }
 
         private Hexstring Hex {
             get {
@@ -380,9 +377,9 @@ namespace Hexstrings
             List<int> sizes = new List<int>(ValidSizes);
             sizes.Sort((x, y) => x.CompareTo(y));
             Hexstring hex2 = new Hexstring();
-            foreach (int sze in sizes) {
-                if (hex.Length <= sze) {
-                    hex2 = hex.Pad(sze, "00");
+            foreach (int size in sizes) {
+                if (hex.Length <= size) {
+                    hex2 = hex.Pad(size, "00");
                     break;
                 } else {
                     hex2 = hex.Pad(sizes.Max(), "00");
@@ -422,8 +419,7 @@ namespace Hexstrings
                 this.ValidSizes.Sort((x, y) => y.CompareTo(x));
                 foreach (Int32 size in ValidSizes) {
                     if (hexString.Length >= size) {
-                        Hexstring foo = hexString.Substring(0, size);
-                        this.Hex = foo;
+                        this.Hex = hexString.Substring(0, size);
                         retVal = hexString.Substring(size);
                         return retVal;
                     }
@@ -451,9 +447,9 @@ namespace Hexstrings
                     return this;
                 }
                 foreach (HexParameter child in Children) {
-                    HexParameter foo = child.ChildParameterByName(key);
-                    if (foo != null) {
-                        return foo;
+                    HexParameter match = child.ChildParameterByName(key);
+                    if (match != null) {
+                        return match;
                     }
                 }
                 return null;
@@ -562,9 +558,7 @@ namespace Hexstrings
         /// <returns>resulting hex parameter</returns>
         public static HexParameter setBits(HexParameter hp, long mask, long definition)
         {
-            int length = hp.Length;
             Hexstring parameter = hp.ToHexstring();
-            long i = parameter.ToLong();
             Hexstring replacementVal = parameter.SetBits(definition, mask);
             HexParameter answer = hp;
             answer.Populate(replacementVal);

@@ -1275,7 +1275,6 @@ namespace Hexstrings
         /// </example>
 		public static Hexstring GetTestBuffer(int size, bool evenBits)
 		{
-			Hexstring ret = new Hexstring();
 			Hexstring hs = new Hexstring(evenBits ? "AA" : "55");
 			Hexstring acc = Hexstring.Empty;
 			// A size of zero or less returns an empty value.
@@ -1375,7 +1374,6 @@ namespace Hexstrings
             Hexstring hsRet = new Hexstring();
 			int indexAfter = startIndex + hex.Length;
             int endLeftLen = this.Length - hex.Length - startIndex;
-            int endLeftLenAbs = Math.Abs(endLeftLen);
             endLeftLen = Math.Max(0, endLeftLen);
 			// Overwrites from startIndex and grows the buffer if hex runs past the end. With this
 			// = 00 00 00 00 and hex = AA BB: at startIndex 1 the result is 00 AA BB 00, and at
