@@ -479,13 +479,13 @@ namespace SignerModule.ViewModels
 
                 switch (CurrentPageIndex)
                 {
-                    case 0:
+                    case WelcomePage:
                         return false;
-                    case 1:
+                    case InformationPage:
                         return true;
-                    case 2:
+                    case NotConfiguredPage:
                         return false;
-                    case 3:
+                    case ConfiguredPage:
                         return true;
                     default:
                         return false;
@@ -499,16 +499,16 @@ namespace SignerModule.ViewModels
             {
                 switch (CurrentPageIndex)
                 {
-                    case 1:
-                        CurrentPage = Pages[0];
+                    case InformationPage:
+                        CurrentPage = Pages[WelcomePage];
                         break;
-                    case 2:
-                        CurrentPage = Pages[1];
+                    case NotConfiguredPage:
+                        CurrentPage = Pages[InformationPage];
                         break;
                     // Back from the configured page returns to Welcome, because that page is
                     // entered directly from Welcome.
-                    case 3:
-                        CurrentPage = Pages[0];
+                    case ConfiguredPage:
+                        CurrentPage = Pages[WelcomePage];
                         break;
                     default:
                         break;
@@ -682,10 +682,10 @@ namespace SignerModule.ViewModels
                 {
                     case WelcomePage:
 
-                        // A signer that is not fully configured, including a PartiallyConfigured
-                        // one, goes to the information page. A Configured one first reads its
-                        // remaining signing count. If that read fails, the wizard stays on Welcome
-                        // and shows an error.
+                        // A signer that is not fully configured, including a MODSTAT_INITIALIZED
+                        // one, goes to the information page. A MODSTAT_CONFIGURED one first reads
+                        // its remaining signing count. If that read fails, the wizard stays on
+                        // Welcome and shows an error.
                         if (SignerModules[0].status != CAModuleLibrary.CAModule.ModuleStatus.MODSTAT_CONFIGURED)
                         {
                             CurrentPage = Pages[InformationPage];
@@ -1215,9 +1215,9 @@ namespace SignerModule.ViewModels
 
         /// <summary>
         /// Runs on a worker thread and needs the detected devices to still be attached. A
-        /// NotConfigured signer is initialised with the signing limit first. The configuration is
-        /// then built from the loaded backup or from the entered names, expirations and password,
-        /// and written to the signer.
+        /// MODSTAT_UNINITIALIZED signer is initialised with the signing limit first. The
+        /// configuration is then built from the loaded backup or from the entered names,
+        /// expirations and password, and written to the signer.
         /// </summary>
         private void ConfigureSignerDoWork(Object sender, DoWorkEventArgs e)
         {
@@ -1235,7 +1235,7 @@ namespace SignerModule.ViewModels
                     case CAModuleLibrary.CAModuleError.CAMod_E_Success:
 
                         // Only a fresh module is initialised with the signing limit. A
-                        // PartiallyConfigured module skips this step and keeps the count already
+                        // MODSTAT_INITIALIZED module skips this step and keeps the count already
                         // stored on it, which UsbDeviceChanged read back and locked in the UI.
                         if (SignerModules[0].status == CAModuleLibrary.CAModule.ModuleStatus.MODSTAT_UNINITIALIZED)
                         {
@@ -1636,7 +1636,7 @@ namespace SignerModule.ViewModels
 
                         status = CAModuleLibrary.CAModule.GetSignerCert(SignerModules[0], signerCert, ref signerCertSize);
 
-                        if (status == 0)
+                        if (status == CAModuleLibrary.CAModuleError.CAMod_E_Success)
                         {
                             fileStream = new FileStream((String)e.Argument, FileMode.Create, FileAccess.Write);
                             binaryWriter = new BinaryWriter(fileStream);
@@ -1849,9 +1849,10 @@ namespace SignerModule.ViewModels
         /// Enumerates the connected devices again into fresh arrays and compares their serial
         /// numbers with those captured by UsbDeviceChanged. Work is refused if a device was swapped
         /// since it was detected. The signer is checked first: a wrong or missing signer returns
-        /// ErrorSignerModule even when the root is also wrong, and the root is only queried when
-        /// exactly one signer was found. Example: the same signer with a different root gives
-        /// ErrorRootModule. When both match, the last library status is returned, which is then Ok.
+        /// CAMod_E_Signer_Module_Validation even when the root is also wrong, and the root is only
+        /// queried when exactly one signer was found. Example: the same signer with a different
+        /// root gives CAMod_E_Root_Module_Validation. When both match, the last library status is
+        /// returned, which is then CAMod_E_Success.
         /// </summary>
         int CheckValidModules()
         {
@@ -1877,7 +1878,7 @@ namespace SignerModule.ViewModels
 
             if (status == CAModuleLibrary.CAModuleError.CAMod_E_Success)
             {
-                if (signerModuleFound && numSignerModules == 1)
+                if (signerModuleFound && numSignerModules == SupportedNumberSignerModules)
                 {
                     numSignerModules = (uint)signerModules.Length;
                     status = CAModuleLibrary.CAModule.GetSignerModules(signerModules, ref numSignerModules);
@@ -1887,7 +1888,7 @@ namespace SignerModule.ViewModels
                         isRightSignerModule = CompareModules(SignerModules[0], signerModules[0]);
                     }
                     
-                    if (rootModuleFound && numRootModules == 1)
+                    if (rootModuleFound && numRootModules == SupportedNumberRootModules)
                     {
                         numRootModules = (uint)rootModules.Length;
                         status = CAModuleLibrary.CAModule.GetRootModules(rootModules, ref numRootModules);
