@@ -527,13 +527,7 @@ namespace CAModuleLibrary
                 {
                     return retVal;
                 }
-                if (&caElement->cert_loc != null && element.certLocation != null)
-                {
-                    element.certLocation.offset = caElement->cert_loc.offset;
-                    element.certLocation.count = caElement->cert_loc.count;
-                    return 0;
-                }
-                return CAModuleError.CAMod_E_Bad_Param;
+                return ManagedCopyAtcaCertCertLoc(&caElement->cert_loc, element.certLocation);
             }
             return CAModuleError.CAMod_E_Bad_Param;
         }
@@ -682,14 +676,10 @@ namespace CAModuleLibrary
                 }
                 cert.issueDateFormat = (AtcaCertDateFormat)caCert->issue_date_format;
                 cert.expireDateFormat = (AtcaCertDateFormat)caCert->expire_date_format;
-                if (&caCert->tbs_cert_loc != null && cert.tbsCertLocation != null)
+                retVal = ManagedCopyAtcaCertCertLoc(&caCert->tbs_cert_loc, cert.tbsCertLocation);
+                if (retVal != 0)
                 {
-                    cert.tbsCertLocation.offset = caCert->tbs_cert_loc.offset;
-                    cert.tbsCertLocation.count = caCert->tbs_cert_loc.count;
-                }
-                else
-                {
-                    return CAModuleError.CAMod_E_Bad_Param;
+                    return retVal;
                 }
                 cert.expireYears = caCert->expire_years;
                 retVal = ManagedCopyAtcaCertDeviceLoc(&caCert->public_key_dev_loc, cert.publicKeyDeviceLocation);
@@ -702,19 +692,15 @@ namespace CAModuleLibrary
                 {
                     return retVal;
                 }
-                atcacert_cert_loc_s * caStandardElement = (atcacert_cert_loc_s *)caCert->std_cert_elements;
                 // Exactly MaxStandardCertElementSize (eight) standard element locations are read;
                 // the managed array must hold at least that many entries.
                 for (int i = 0; i < MaxStandardCertElementSize; ++i)
                 {
-                    if (caStandardElement != null && cert.standardCertElements[i] != null)
+                    retVal = ManagedCopyAtcaCertCertLoc((atcacert_cert_loc_s *)caCert->std_cert_elements + i, cert.standardCertElements[i]);
+                    if (retVal != 0)
                     {
-                        cert.standardCertElements[i].offset = caStandardElement->offset;
-                        cert.standardCertElements[i].count = caStandardElement->count;
-                        ++caStandardElement;
-                        continue;
+                        return retVal;
                     }
-                    return CAModuleError.CAMod_E_Bad_Param;
                 }
                 // When the native element pointer is null, no elements are copied and the managed
                 // elements keep whatever they held before.
